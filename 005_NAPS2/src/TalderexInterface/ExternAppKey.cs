@@ -1,0 +1,9 @@
+namespace NAPS2.TalderexInterface
+{
+	public enum ExternAppKey
+	{
+		None,
+		AkuWinOffice,
+		DocFarm
+	}
+}
