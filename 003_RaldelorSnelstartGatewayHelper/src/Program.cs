@@ -107,7 +107,7 @@ namespace Raldelor.SnelstartGatewayHelper
                     var searched = new List<string>();
                     string dll = FindGatewayDll(searched);
                     // Reads only the registration; nothing is loaded and no instance is created.
-                    bool progId = Type.GetTypeFromProgID(ProgIdPrefix + ".clsGWaySnelStart", false) != null;
+                    bool progId = TypeFromProgId(ProgIdPrefix + ".clsGWaySnelStart") != null;
                     return Ok(new Dictionary<string, object>
                     {
                         { "progIdRegistered", progId },
@@ -344,7 +344,7 @@ namespace Raldelor.SnelstartGatewayHelper
             // gateway is loaded from the file.
             Type type = Environment.GetEnvironmentVariable("RALDELOR_SNELSTART_SKIP_PROGID") == "1"
                 ? null
-                : Type.GetTypeFromProgID(progId, false);
+                : TypeFromProgId(progId);
 
             // Once the DLL has been loaded from file, every later object comes from that file as
             // well, so COM and file instances are never mixed within one process.
@@ -363,6 +363,13 @@ namespace Raldelor.SnelstartGatewayHelper
             // Also runs when the COM registration exists but creating the instance failed; that
             // error is only written to stderr.
             return Activator.CreateInstance(GetGatewayTypeFromFile(clsName));
+        }
+
+        // A runtime without COM activation (mono) throws instead of answering null: no COM registration.
+        private static Type TypeFromProgId(string progId)
+        {
+            try { return Type.GetTypeFromProgID(progId, false); }
+            catch (NotImplementedException) { return null; }
         }
 
         private static Type GetGatewayTypeFromFile(string clsName)
