@@ -1,8 +1,8 @@
 // Stand-in for scanner devices and their drivers (WIA, TWAIN, SANE, eSCL, Apple), which these machines lack.
 // Devices live in a folder (SCANNER_STANDIN_DEVICES, by default the scanner-devices folder beside this library):
 // <root>/<driver>/<device id>/device.json describes a device, and its paper lies in flatbed/ and feeder/ as image
-// files (a feeder sheet's back side is named like its front with "-back"). Scanning reads that paper at the
-// requested dpi, colour mode and page size.
+// files, read at the description's paperDpi (100 unless given); a feeder sheet's back side is named like its front
+// with "-back". Scanning reads that paper at the requested dpi, colour mode and page size.
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -26,6 +26,9 @@ public record DeviceDescription(string Name, string Maker, string Model, Diction
 {
     /// <summary>The answer of the device's own dialog: "scan" or "cancel".</summary>
     public string NativeUi { get; init; } = "scan";
+
+    /// <summary>The resolution the paper's image files are read at.</summary>
+    public float PaperDpi { get; init; } = 100;
 
     /// <summary>How long the device takes to feed one sheet.</summary>
     public double SecondsPerPage { get; init; }
@@ -99,29 +102,33 @@ public class StandInDevice
                 if (request.Source == "flatbed") throw new InvalidOperationException($"{Description.Name} has no page on the flatbed.");
                 throw new FeederEmptyException($"The feeder of {Description.Name} is empty.");
             }
-            foreach (var sheet in paper)
+            foreach (var (sheet, blank) in paper)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (Description.SecondsPerPage > 0)
                     Task.Delay(TimeSpan.FromSeconds(Description.SecondsPerPage), cancellationToken).Wait(cancellationToken);
-                yield return Read(sheet, request);
+                yield return Read(sheet, blank, request, Description.PaperDpi);
             }
         }
     }
 
-    private List<string> Paper(string source)
+    /// <summary>The sheets' sides to scan; a duplex sheet without a back side file has a blank back.</summary>
+    private List<(string File, bool Blank)> Paper(string source)
     {
         var dir = Path.Combine(Folder, source == "flatbed" ? "flatbed" : "feeder");
         if (!Directory.Exists(dir)) return [];
-        var files = Directory.GetFiles(dir).Where(f => !Path.GetFileName(f).StartsWith('.')).Order(StringComparer.Ordinal).ToList();
-        var fronts = files.Where(f => !Path.GetFileNameWithoutExtension(f).EndsWith("-back")).ToList();
-        if (source == "flatbed") return fronts.Take(1).ToList();
-        if (source == "feeder") return fronts;
-        return fronts.SelectMany(f => files.Where(b => b == f ||
-            Path.GetFileNameWithoutExtension(b) == Path.GetFileNameWithoutExtension(f) + "-back")).ToList();
+        var fronts = Directory.GetFiles(dir).Where(f => !Path.GetFileName(f).StartsWith('.')
+            && !Path.GetFileNameWithoutExtension(f).EndsWith("-back")).Order(StringComparer.Ordinal).ToList();
+        if (source == "flatbed") return fronts.Take(1).Select(f => (f, false)).ToList();
+        if (source == "feeder") return fronts.Select(f => (f, false)).ToList();
+        return fronts.SelectMany(f =>
+        {
+            var back = Path.Combine(dir, Path.GetFileNameWithoutExtension(f) + "-back" + Path.GetExtension(f));
+            return new[] { (f, false), File.Exists(back) ? (back, false) : (f, true) };
+        }).ToList();
     }
 
-    private static Bitmap Read(string sheet, ScanRequest request)
+    private static Bitmap Read(string sheet, bool blank, ScanRequest request, float paperDpi)
     {
         Bitmap paper;
         try
@@ -134,7 +141,6 @@ public class StandInDevice
         }
         using (paper)
         {
-            var paperDpi = paper.HorizontalResolution > 1 ? paper.HorizontalResolution : 96f;
             var area = request.PageSizeInches ?? new SizeF(paper.Width / paperDpi, paper.Height / paperDpi);
             var scan = new Bitmap(Math.Max(1, (int)Math.Round(area.Width * request.Dpi)),
                 Math.Max(1, (int)Math.Round(area.Height * request.Dpi)), PixelFormat.Format24bppRgb);
@@ -144,7 +150,7 @@ public class StandInDevice
                 g.Clear(Color.White);
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 var scale = (float)request.Dpi / paperDpi;
-                g.DrawImage(paper, 0, 0, paper.Width * scale, paper.Height * scale);
+                if (!blank) g.DrawImage(paper, 0, 0, paper.Width * scale, paper.Height * scale);
             }
             if (request.Color != "Color") ToGray(scan, request.Color == "BlackAndWhite");
             return scan;
