@@ -21,7 +21,7 @@ public class RotationTransform(double angle) : Transform
         var width = (int)Math.Round(bitmap.Width * cos + bitmap.Height * sin);
         var height = (int)Math.Round(bitmap.Width * sin + bitmap.Height * cos);
         var result = new Bitmap(Math.Max(1, width), Math.Max(1, height), PixelFormat.Format24bppRgb);
-        result.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
+        if (bitmap.HorizontalResolution > 0) result.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
         using var g = Graphics.FromImage(result);
         g.Clear(Color.White);
         g.InterpolationMode = InterpolationMode.Bilinear;
