@@ -89,8 +89,8 @@ public sealed class ProcessedImage : IDisposable
     {
         using var bitmap = Render();
         using var result = transform.Apply(bitmap);
-        var image = FromBitmap(_context, result, null, false);
-        var transformed = new ProcessedImage(_context, image.Data, image.StoredAs, image.Dpi, PostProcessingData);
+        var transformed = new ProcessedImage(_context, _context.Encode(result, ImageFileFormat.Png, 0), ImageFileFormat.Png, Dpi,
+            PostProcessingData);
         if (disposeSelf) Dispose();
         return transformed;
     }

@@ -92,7 +92,7 @@ public class SnelstartGatewayHelperTests
             """{"id":10,"cmd":"get","handle":3,"prop":"prpGWayKlantNaamGet"}""",
             """{"id":11,"cmd":"getFields","handle":3,"fields":["prpGWayKlantEmailGet","bestaatNiet"]}""",
             """{"id":12,"cmd":"dump","handle":3}""",
-            """{"id":13,"cmd":"get","handle":1,"prop":"GetSettingsForOnlineAdministration"}""",
+            """{"id":13,"cmd":"call","handle":1,"method":"GetSettingsForOnlineAdministration","args":[1001]}""",
             """{"id":14,"cmd":"release","handle":3}""",
             """{"id":15,"cmd":"get","handle":3,"prop":"prpGWayKlantNaamGet"}""",
             """{"id":16,"cmd":"release","handle":99}""",
@@ -107,7 +107,7 @@ public class SnelstartGatewayHelperTests
         Assert.Equal(JsonValueKind.Null, r[11].GetProperty("values").GetProperty("bestaatNiet").ValueKind);
         Assert.Equal("clsGWKlant", r[12].GetProperty("className").GetString());
         Assert.Equal("Houten", r[12].GetProperty("fields").GetProperty("prpGWayKlantPlaatsGet").GetString());
-        Assert.Equal("MissingMethodException", r[13].GetProperty("com").GetProperty("type").GetString());
+        Assert.Equal(4, r[13].GetProperty("value").GetProperty("__handle__").GetInt32());
         Assert.True(r[14].GetProperty("ok").GetBoolean());
         Assert.Contains("handle: 3", r[15].GetProperty("com").GetProperty("message").GetString());
         Assert.True(r[16].GetProperty("ok").GetBoolean());
