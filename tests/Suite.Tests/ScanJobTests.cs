@@ -109,9 +109,14 @@ public class ScanJobTests : IDisposable
         var events = Job(new { action = "scan", deviceId = "mfp", directory = _work, source = "feeder", dpi = 200, color = "Grayscale", offset = 7 });
         Assert.Equal([7, 8, 9], events.Take(3).Select(e => e.GetProperty("offset").GetInt32()));
         Assert.Equal(10, events[^1].GetProperty("pages").GetInt32());
-        Assert.Equal(["original-00007.png", "original-00008.png", "original-00009.png"], Directory.GetFiles(_work).Select(Path.GetFileName).Order());
+        Assert.Equal(["original-00007.png", "original-00008.png", "original-00009.png"],
+            Directory.GetFiles(_work, "original-*").Select(Path.GetFileName).Order());
         // The scan area is A4: 8.27 inches at 200 dpi.
         using (var page = new Bitmap(Path.Combine(_work, "original-00007.png"))) Assert.Equal(1654, page.Width);
+        // The page keeps its resolution: its document page is A4.
+        Job(Process(["original-00007.png"], [new { pages = new[] { new { index = 0, rotation = 0 } } }]));
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(_work, "document-0000.pdf")))
+            Assert.Equal(595.3, pdf.GetPage(1).Width, 0.5);
         // Counting stops at 500, from the given offset.
         Assert.Single(Job(new { action = "scan", deviceId = "mfp", directory = _work, source = "feeder", dpi = 100, offset = 499 }),
             e => e.GetProperty("event_").GetString() == "page");
