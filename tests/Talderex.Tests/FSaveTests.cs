@@ -7,6 +7,8 @@ using NAPS2.Scan;
 using NAPS2.WinForms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Talderex.Tests
 {
 	public class FSaveTests
