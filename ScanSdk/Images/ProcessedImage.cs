@@ -29,17 +29,18 @@ public sealed class ProcessedImage : IDisposable
     {
         var format = jpegQuality.HasValue ? ImageFileFormat.Jpeg : ImageFileFormat.Png;
         return new ProcessedImage(context, context.Encode(bitmap, format, jpegQuality ?? 0), format,
-            bitmap.HorizontalResolution,
-            new PostProcessingData { Barcode = detectBarcodes ? BarcodeDetector.Detect(bitmap) : new BarcodeDetection() });
+            bitmap.HorizontalResolution, PostProcess(bitmap, detectBarcodes));
     }
 
     /// <summary>Keeps an already encoded JPEG or PNG as it is.</summary>
     internal static ProcessedImage FromEncoded(ImageContext context, byte[] data, ImageFileFormat format, bool detectBarcodes)
     {
         using var bitmap = context.Load(data);
-        return new ProcessedImage(context, data, format, bitmap.HorizontalResolution,
-            new PostProcessingData { Barcode = detectBarcodes ? BarcodeDetector.Detect(bitmap) : new BarcodeDetection() });
+        return new ProcessedImage(context, data, format, bitmap.HorizontalResolution, PostProcess(bitmap, detectBarcodes));
     }
+
+    private static PostProcessingData PostProcess(Bitmap bitmap, bool detectBarcodes) =>
+        new() { Barcode = detectBarcodes ? BarcodeDetector.Detect(bitmap) : new BarcodeDetection() };
 
     public PostProcessingData PostProcessingData { get; }
 
