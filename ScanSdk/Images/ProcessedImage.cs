@@ -1,5 +1,6 @@
 using System.Drawing;
 using NAPS2.Images.Transforms;
+using NAPS2.Ocr;
 using NAPS2.Util;
 
 namespace NAPS2.Images;
@@ -15,21 +16,26 @@ public sealed class ProcessedImage : IDisposable
     private readonly ImageContext _context;
     private byte[]? _data;
 
-    private ProcessedImage(ImageContext context, byte[] data, ImageFileFormat storedAs, float dpi, PostProcessingData postProcessingData)
+    private ProcessedImage(ImageContext context, byte[] data, ImageFileFormat storedAs, float dpi, PostProcessingData postProcessingData,
+        IReadOnlyList<OcrWord>? words = null)
     {
         _context = context;
         _data = data;
         StoredAs = storedAs;
         Dpi = dpi;
         PostProcessingData = postProcessingData;
+        Words = words ?? [];
     }
 
-    /// <summary>Keeps a bitmap as JPEG at the given quality, or losslessly as PNG when quality is null.</summary>
-    internal static ProcessedImage FromBitmap(ImageContext context, Bitmap bitmap, int? jpegQuality, bool detectBarcodes)
+    /// <summary>
+    /// Keeps a bitmap as JPEG at the given quality, or losslessly as PNG when quality is null, with the page's own words.
+    /// </summary>
+    internal static ProcessedImage FromBitmap(ImageContext context, Bitmap bitmap, int? jpegQuality, bool detectBarcodes,
+        IReadOnlyList<OcrWord>? words = null)
     {
         var format = jpegQuality.HasValue ? ImageFileFormat.Jpeg : ImageFileFormat.Png;
         return new ProcessedImage(context, context.Encode(bitmap, format, jpegQuality ?? 0), format,
-            bitmap.HorizontalResolution, PostProcess(bitmap, detectBarcodes));
+            bitmap.HorizontalResolution, PostProcess(bitmap, detectBarcodes), words);
     }
 
     /// <summary>Keeps an already encoded JPEG or PNG as it is.</summary>
@@ -47,6 +53,9 @@ public sealed class ProcessedImage : IDisposable
     internal ImageFileFormat StoredAs { get; }
 
     internal float Dpi { get; }
+
+    /// <summary>The text the page brought with it (such as an imported PDF page's), in the page's pixels.</summary>
+    internal IReadOnlyList<OcrWord> Words { get; }
 
     internal byte[] Data => _data ?? throw new ObjectDisposedException(nameof(ProcessedImage));
 
@@ -83,15 +92,15 @@ public sealed class ProcessedImage : IDisposable
         File.WriteAllBytes(path, _context.Encode(bitmap, fileFormat, quality < 0 ? DefaultJpegQuality : quality));
     }
 
-    public ProcessedImage Clone() => new(_context, Data, StoredAs, Dpi, PostProcessingData);
+    public ProcessedImage Clone() => new(_context, Data, StoredAs, Dpi, PostProcessingData, Words);
 
-    /// <summary>A new page with the transform applied, kept losslessly.</summary>
+    /// <summary>A new page with the transform applied, kept losslessly; its words move with the pixels.</summary>
     public ProcessedImage WithTransform(Transform transform, bool disposeSelf = false)
     {
         using var bitmap = Render();
         using var result = transform.Apply(bitmap);
         var transformed = new ProcessedImage(_context, _context.Encode(result, ImageFileFormat.Png, 0), ImageFileFormat.Png, Dpi,
-            PostProcessingData);
+            PostProcessingData, [.. Words.Select(word => transform.Apply(word, bitmap.Width, bitmap.Height))]);
         if (disposeSelf) Dispose();
         return transformed;
     }

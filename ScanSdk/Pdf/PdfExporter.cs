@@ -16,8 +16,8 @@ public class PdfExporter(ScanningContext context)
 
     /// <summary>
     /// Each page is the image's size at its resolution, or, with a layout, the layout's page size with the image fitted
-    /// inside the margin. JPEG pages go in as JPEG, lossless ones losslessly. With OCR parameters and an OCR engine,
-    /// the recognized words lie on each page as invisible text at their places.
+    /// inside the margin. JPEG pages go in as JPEG, lossless ones losslessly. A page's own words, or else, with OCR
+    /// parameters and an OCR engine, the recognized ones, lie on it as invisible text at their places.
     /// </summary>
     public async Task<bool> Export(string path, IEnumerable<ProcessedImage> images, PdfImagePageLayout? layout = null,
         OcrParams? ocrParams = null, CancellationToken cancellationToken = default)
@@ -40,17 +40,19 @@ public class PdfExporter(ScanningContext context)
             if (image.StoredAs == ImageFileFormat.Jpeg) page.AddJpeg(image.Data, place);
             else page.AddPng(image.Data, place);
 
-            if (ocrParams == null || context.OcrEngine == null) continue;
-            var imagePath = Path.Combine(context.TempFolderPath, $"ocr-{Guid.NewGuid():N}.png");
-            List<OcrWord> words;
-            try
+            var words = image.Words;
+            if (words.Count == 0 && ocrParams != null && context.OcrEngine != null)
             {
-                bitmap.Save(imagePath, System.Drawing.Imaging.ImageFormat.Png);
-                words = await context.OcrEngine.ProcessImage(imagePath, ocrParams, cancellationToken);
-            }
-            finally
-            {
-                File.Delete(imagePath);
+                var imagePath = Path.Combine(context.TempFolderPath, $"ocr-{Guid.NewGuid():N}.png");
+                try
+                {
+                    bitmap.Save(imagePath, System.Drawing.Imaging.ImageFormat.Png);
+                    words = await context.OcrEngine.ProcessImage(imagePath, ocrParams, cancellationToken);
+                }
+                finally
+                {
+                    File.Delete(imagePath);
+                }
             }
             if (words.Count == 0) continue;
             font ??= builder.AddTrueTypeFont(await File.ReadAllBytesAsync(OcrFontPath, cancellationToken));

@@ -1,12 +1,14 @@
 using System.Runtime.CompilerServices;
 using NAPS2.Images;
 using NAPS2.ImportExport;
+using NAPS2.Ocr;
 using NAPS2.Scan;
 using PDFtoImage;
+using UglyToad.PdfPig;
 
 namespace NAPS2.Pdf;
 
-/// <summary>Imports each page of a PDF, rendered.</summary>
+/// <summary>Imports each page of a PDF, rendered, with its own words placed in the rendered pixels.</summary>
 public class PdfImporter(ScanningContext context)
 {
     /// <summary>The resolution pages are rendered at.</summary>
@@ -17,6 +19,7 @@ public class PdfImporter(ScanningContext context)
     {
         var pdf = await File.ReadAllBytesAsync(path, cancellationToken);
         var pageCount = Conversion.GetPageCount(pdf);
+        using var document = PdfDocument.Open(pdf);
         for (var index = 0; index < pageCount; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -27,7 +30,13 @@ public class PdfImporter(ScanningContext context)
                 Conversion.SavePng(png, pdf, pageIndex, options: new RenderOptions(Dpi: RenderDpi, WithAnnotations: true));
                 using var bitmap = context.ImageContext.Load(png.ToArray());
                 bitmap.SetResolution(RenderDpi, RenderDpi);
-                return ProcessedImage.FromBitmap(context.ImageContext, bitmap, null, importParams.BarcodeDetectionOptions.DetectBarcodes);
+                var page = document.GetPage(pageIndex + 1);
+                var (scaleX, scaleY) = (bitmap.Width / page.Width, bitmap.Height / page.Height);
+                var words = page.GetWords().Select(w => new OcrWord(w.Text, (int)Math.Round(w.BoundingBox.Left * scaleX),
+                    (int)Math.Round((page.Height - w.BoundingBox.Top) * scaleY), (int)Math.Round(w.BoundingBox.Width * scaleX),
+                    (int)Math.Round(w.BoundingBox.Height * scaleY))).ToList();
+                return ProcessedImage.FromBitmap(context.ImageContext, bitmap, null, importParams.BarcodeDetectionOptions.DetectBarcodes,
+                    words);
             }, cancellationToken);
         }
     }

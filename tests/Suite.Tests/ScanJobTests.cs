@@ -170,15 +170,24 @@ public class ScanJobTests : IDisposable
         var events = Job(Process(files, [
             new { pages = new[] { new { index = 0, rotation = 0 }, new { index = 1, rotation = 90 } } },
             new { pages = Array.Empty<object>() },
-            new { pages = new[] { new { index = 2, rotation = 0 } } }], ocr: true));
+            new { pages = new[] { new { index = 2, rotation = 180 }, new { index = 1, rotation = 0 } } }], ocr: true));
         var documents = events[^1].GetProperty("documents");
         Assert.Equal(2, documents.GetArrayLength());
         var text = File.ReadAllText(Path.Combine(_work, "document-0000.pdf.txt"));
         foreach (var word in new[] { "Prüfung", "Rechnung", "Müller", "Größe", "Übergabe", "4711" }) Assert.Contains(word, text);
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(_work, "document-0000.pdf")))
             Assert.True(pdf.GetPage(2).Height > pdf.GetPage(2).Width);
-        // Embedded text skips OCR: the document holds the page's image alone.
-        Assert.Equal("", File.ReadAllText(Path.Combine(_work, "document-0001.pdf.txt")));
+        // An imported page keeps its own text, turned with it, and gets no OCR; the page without text beside it does.
+        Assert.Contains("Lieferschein 42", File.ReadAllText(Path.Combine(_work, "document-0001.pdf.txt")));
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(_work, "document-0001.pdf")))
+        {
+            var turned = pdf.GetPage(1).GetWords().Single(w => w.Text == "Lieferschein");
+            // It stood at the top left (20, 150 of 300 x 200 points); turned, it lies at the bottom right.
+            Assert.InRange(turned.BoundingBox.Left, 150, 280);
+            Assert.InRange(turned.BoundingBox.Top, 30, 60);
+            Assert.DoesNotContain("4711", pdf.GetPage(1).Text);
+            Assert.Contains("4711", pdf.GetPage(2).Text);
+        }
     }
 
     [Fact]
