@@ -32,9 +32,11 @@ public class PdfImporter(ScanningContext context)
                 bitmap.SetResolution(RenderDpi, RenderDpi);
                 var page = document.GetPage(pageIndex + 1);
                 var (scaleX, scaleY) = (bitmap.Width / page.Width, bitmap.Height / page.Height);
-                var words = page.GetWords().Select(w => new OcrWord(w.Text, (int)Math.Round(w.BoundingBox.Left * scaleX),
-                    (int)Math.Round((page.Height - w.BoundingBox.Top) * scaleY), (int)Math.Round(w.BoundingBox.Width * scaleX),
-                    (int)Math.Round(w.BoundingBox.Height * scaleY))).ToList();
+                // The words keep the order in which the page holds their letters, as page.Text reads.
+                var order = page.Letters.Select((letter, position) => (letter, position)).ToDictionary(l => l.letter, l => l.position);
+                var words = page.GetWords().OrderBy(w => order[w.Letters[0]]).Select(w => new OcrWord(w.Text,
+                    (int)Math.Round(w.BoundingBox.Left * scaleX), (int)Math.Round((page.Height - w.BoundingBox.Top) * scaleY),
+                    (int)Math.Round(w.BoundingBox.Width * scaleX), (int)Math.Round(w.BoundingBox.Height * scaleY))).ToList();
                 return ProcessedImage.FromBitmap(context.ImageContext, bitmap, null, importParams.BarcodeDetectionOptions.DetectBarcodes,
                     words);
             }, cancellationToken);

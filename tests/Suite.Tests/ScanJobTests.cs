@@ -75,7 +75,13 @@ public class ScanJobTests : IDisposable
     {
         var builder = new PdfDocumentBuilder();
         var page = builder.AddPage(300, 200);
-        if (withText) page.AddText("Lieferschein 42", 14, new PdfPoint(20, 150), builder.AddStandard14Font(Standard14Font.Helvetica));
+        if (withText)
+        {
+            // One line as the program's documents hold it: each word at its own box's bottom, the first a little lower.
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            page.AddText("Lieferschein ", 14, new PdfPoint(20, 148), font);
+            page.AddText("42", 14, new PdfPoint(110, 150), font);
+        }
         using (var png = new MemoryStream())
         {
             using (var scan = Text("Rechnung 4711")) scan.Save(png, ImageFormat.Png);
@@ -178,7 +184,7 @@ public class ScanJobTests : IDisposable
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(_work, "document-0000.pdf")))
             Assert.True(pdf.GetPage(2).Height > pdf.GetPage(2).Width);
         // An imported page keeps its own text, turned with it, and gets no OCR; the page without text beside it does.
-        Assert.Contains("Lieferschein 42", File.ReadAllText(Path.Combine(_work, "document-0001.pdf.txt")));
+        Assert.StartsWith("Lieferschein 42", File.ReadAllText(Path.Combine(_work, "document-0001.pdf.txt")));
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(_work, "document-0001.pdf")))
         {
             var turned = pdf.GetPage(1).GetWords().Single(w => w.Text == "Lieferschein");
