@@ -47,10 +47,11 @@ namespace Raldelor.SnelstartGatewayHelper
                 Dictionary<string, object> req;
                 try
                 {
-                    // A line that is valid JSON but not an object (an array or a bare number)
-                    // fails this cast and lands in the catch below as "bad-json", with a null id
-                    // because none could be read.
+                    // A line that is valid JSON but not an object (an array, a bare number or null)
+                    // fails this cast or the null test and lands in the catch below as "bad-json",
+                    // with a null id because none could be read.
                     req = (Dictionary<string, object>)Json.DeserializeObject(line);
+                    if (req == null) throw new FormatException("Geen JSON-object: " + line);
                 }
                 catch (Exception ex)
                 {
@@ -581,7 +582,9 @@ namespace Raldelor.SnelstartGatewayHelper
             if (_objects.TryGetValue(handle, out obj))
             {
                 _objects.Remove(handle);
-                try { if (obj != null && Marshal.IsComObject(obj)) Marshal.FinalReleaseComObject(obj); }
+                // The gateway and an object that another handle still holds share one COM wrapper
+                // with their other users, so they stay alive until CloseQuietly.
+                try { if (obj != null && obj != _ss && !_objects.ContainsValue(obj) && Marshal.IsComObject(obj)) Marshal.FinalReleaseComObject(obj); }
                 catch { }
             }
         }

@@ -251,7 +251,7 @@ static class Program
                     string.Join("\n\n", texts));
                 // Without groups only the pages and their embedded text are written and no PDF is
                 // built.
-                Emit(new { event_ = "result", pageCount = images.Count, ocr = true, sourceText = "source-text.txt" });
+                Emit(new { event_ = "result", pageCount = images.Count, ocr = false, sourceText = "source-text.txt" });
                 return 0;
             }
             if (groups.Length > 200) throw new Exception("Höchstens 200 Dokumente pro Auftrag.");

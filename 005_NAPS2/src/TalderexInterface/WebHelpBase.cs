@@ -26,6 +26,10 @@ namespace NAPS2.TalderexInterface
 			{
 				return false;
 			}
+			finally
+			{
+				p.Dispose();
+			}
 		}
 
 		public static void ShowWebHilfe (string url, string culture, int contextId)
