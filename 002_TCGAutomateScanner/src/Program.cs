@@ -98,7 +98,7 @@ internal static class Program
                 Driver = Driver.Twain,
                 PaperSource = options.Duplex ? PaperSource.Duplex : PaperSource.Feeder,
                 Dpi = options.Dpi,
-                BitDepth = NAPS2.Images.BitDepth.Color,
+                BitDepth = BitDepth.Color,
                 AutoDeskew = !options.NativeUi && options.Deskew,
                 RotateDegrees = 0,
                 FlipDuplexedPages = false,

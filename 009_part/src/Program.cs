@@ -67,7 +67,7 @@ static class Program
                 throw new Exception("Ungültiger Auftrag.");
             request = JsonDocument.Parse(line).RootElement;
             var action = Str(request, "action");
-            using var context = new NAPS2.Scan.ScanningContext(new GdiImageContext());
+            using var context = new ScanningContext(new GdiImageContext());
             if (action is "devices" or "caps" or "scan")
             {
                 // Twain64 runs TWAIN in this process with the 64-bit DSM; plain Twain uses the
@@ -80,7 +80,7 @@ static class Program
                 if (driver == Driver.Twain && Str(request, "driver") != "Twain64")
                     context.SetUpWin32Worker();
                 var options = new ScanOptions { Driver = driver };
-                options.TwainOptions = new TwainOptions { Dsm = Str(request, "driver") == "Twain64" ? NAPS2.Scan.TwainDsm.NewX64 : NAPS2.Scan.TwainDsm.New };
+                options.TwainOptions = new TwainOptions { Dsm = Str(request, "driver") == "Twain64" ? TwainDsm.NewX64 : TwainDsm.New };
                 var controller = new ScanController(context);
                 var devices = await controller.GetDeviceList(options);
                 if (action == "devices")
@@ -122,7 +122,7 @@ static class Program
                     PaperSource = source,
                     Dpi = dpi,
                     BitDepth = Enum.Parse<BitDepth>(Str(request, "color", "Color"), true),
-                    PageSize = NAPS2.Images.PageSize.A4,
+                    PageSize = PageSize.A4,
                     MaxQuality = true,
                     AutoDeskew = false,
                     ExcludeBlankPages = false,
@@ -179,7 +179,7 @@ static class Program
                 }
                 context.OcrEngine = TesseractOcrEngine.Bundled(ocrDirectory);
             }
-            var images = new List<NAPS2.Images.ProcessedImage>();
+            var images = new List<ProcessedImage>();
             var texts = new List<string>();
             foreach (var item in request.GetProperty("files").EnumerateArray())
             {
@@ -190,7 +190,7 @@ static class Program
                     ThumbnailSize = 160
                 };
                 var imported = Path.GetExtension(input).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
-                    ? new NAPS2.Pdf.PdfImporter(context).Import(input, importParams)
+                    ? new PdfImporter(context).Import(input, importParams)
                     : new ImageImporter(context).Import(input, importParams);
                 var sourcePages = Array.Empty<string>();
                 if (Path.GetExtension(input).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -259,7 +259,7 @@ static class Program
             var sequence = 0;
             foreach (var group in groups)
             {
-                var selectedPages = new List<NAPS2.Images.ProcessedImage>();
+                var selectedPages = new List<ProcessedImage>();
                 var noSourceText = false;
                 foreach (var page in group.GetProperty("pages").EnumerateArray())
                 {
@@ -292,7 +292,7 @@ static class Program
                 var exporter = new PdfExporter(context);
                 await exporter.Export(Within(workspace, output), selectedPages, null,
                     ocrEnabled && noSourceText
-                        ? new NAPS2.Ocr.OcrParams(ocrLanguages, NAPS2.Ocr.OcrMode.Fast, 0) : null);
+                        ? new OcrParams(ocrLanguages, OcrMode.Fast, 0) : null);
                 // The clones are disposed right after export; the originals in images stay alive
                 // until every group has been written.
                 foreach (var image in selectedPages) image.Dispose();

@@ -115,7 +115,7 @@ namespace Talderex.Tests
 				Assert.Equal(height + 40, form.Height);
 
 				track.Value = 55;
-				Raise(form, "trackBar1_Scroll", EventArgs.Empty);
+				Raise(form, "trackBarQuality_Scroll", EventArgs.Empty);
 				Assert.Equal(55, form.Quality);
 				Assert.Equal("(55%)", Control<Label>(form, "lblProzent").Text);
 

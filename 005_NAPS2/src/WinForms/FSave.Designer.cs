@@ -80,7 +80,7 @@ namespace NAPS2.WinForms
 			this.trackBarQuality.Name = "trackBarQuality";
 			this.trackBarQuality.TickFrequency = 5;
 			this.trackBarQuality.Value = 80;
-			this.trackBarQuality.Scroll += new System.EventHandler(this.trackBar1_Scroll);
+			this.trackBarQuality.Scroll += new System.EventHandler(this.trackBarQuality_Scroll);
 			// 
 			// btnOK
 			// 

@@ -27,7 +27,7 @@ namespace NAPS2.WinForms
 			// the name field empty.
 			comBFileName.SelectedItem = null;
 			SetQuality(quality);
-			trackBarQuality.Value = Convert.ToInt32(quality);
+			trackBarQuality.Value = quality;
 			// A JPEG holds a single image, so JPEG is offered only when there are fewer than two
 			// images.
 			comBFormat.DataSource = imageCount < 2
@@ -57,8 +57,8 @@ namespace NAPS2.WinForms
 
 		private void comBFileName_KeyPress(object sender, KeyPressEventArgs e)
 		{
-			// Character 13 is Enter, so pressing it in the name box acts like clicking OK.
-			if (e.KeyChar == 13)
+			// Pressing Enter in the name box acts like clicking OK.
+			if (e.KeyChar == (char)Keys.Enter)
 			{
 				Ok();
 			}
@@ -132,7 +132,7 @@ namespace NAPS2.WinForms
 			e.Value = ((Enum)e.ListItem).Description();
 		}
 
-		private void trackBar1_Scroll(object sender, EventArgs e)
+		private void trackBarQuality_Scroll(object sender, EventArgs e)
 		{
 			SetQuality(trackBarQuality.Value);
 		}
