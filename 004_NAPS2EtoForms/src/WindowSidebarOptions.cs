@@ -11,7 +11,7 @@ public record WindowSidebarOptions
     public required int Width { get; init; }
 
     /// <summary>
-    /// Th minimum width of the sidebar.
+    /// The minimum width of the sidebar.
     /// </summary>
     public int? MinWidth { get; init; }
 
