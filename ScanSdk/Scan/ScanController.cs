@@ -15,6 +15,10 @@ public class ScanController(ScanningContext context)
 
     private static string Folder(Driver driver) => Resolve(driver).ToString().ToLowerInvariant();
 
+    /// <summary>The options' driver, or with the default one, the driver the chosen device was listed under.</summary>
+    private static Driver DriverOf(ScanOptions options, ScanDevice device) =>
+        Resolve(options.Driver == Driver.Default ? device.Driver : options.Driver);
+
     public Task<List<ScanDevice>> GetDeviceList(Driver driver) =>
         Task.Run(() => StandInDevice.List(Folder(driver)).Select(d => new ScanDevice(Resolve(driver), d.Id, d.Description.Name)).ToList());
 
@@ -59,7 +63,7 @@ public class ScanController(ScanningContext context)
     public async IAsyncEnumerable<ProcessedImage> Scan(ScanOptions options, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         var device = Find(options);
-        var driver = Resolve(options.Driver == Driver.Default ? options.Device!.Driver : options.Driver);
+        var driver = DriverOf(options, options.Device!);
         var source = options.PaperSource switch
         {
             PaperSource.Flatbed => "flatbed",
@@ -105,6 +109,6 @@ public class ScanController(ScanningContext context)
     private static StandInDevice Find(ScanOptions options)
     {
         var device = options.Device ?? throw new ArgumentException("No device chosen.");
-        return StandInDevice.Find(Folder(options.Driver == Driver.Default ? device.Driver : options.Driver), device.ID);
+        return StandInDevice.Find(Folder(DriverOf(options, device)), device.ID);
     }
 }
